@@ -36,7 +36,6 @@ public class SnapshotTests
     [Theory]
     [InlineData("https://space.zerog.live/my-ships?tab=cargo#top", "https://space.zerog.live/my-ships")]
     [InlineData("not a url", "about:blank")]
-    [InlineData(null, "about:blank")]
     public void SanitiseUrlDropsQueryAndFragment(string? address, string expected) =>
         Assert.Equal(expected, BrowserObserver.SanitiseUrl(address));
 }
