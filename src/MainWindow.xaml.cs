@@ -292,7 +292,7 @@ public partial class MainWindow : Window
             ActionStateText.Text = "Not verified: " + ex.Message;
             Log("Navigation stopped: " + ex.Message);
         }
-        finally { NavigateButton.IsEnabled = _canObserve && SupervisedCheck.IsChecked == true; }
+        finally { NavigateButton.IsEnabled = _canObserve && SupervisedCheck.IsChecked == true && _snapshot?.IsGamePage == true; }
     }
 
     private void Panel_Click(object sender, RoutedEventArgs e)

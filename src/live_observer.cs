@@ -124,6 +124,7 @@ internal sealed class ManagedChromeBrowser : IDisposable
             return response.IsSuccessStatusCode;
         }
         catch (HttpRequestException) { return false; }
+        catch (TaskCanceledException) { return false; }
     }
 
     private sealed record ChromeTab(string Url, string WebSocketUrl);

@@ -64,5 +64,15 @@ public sealed class ChromeLoginTests : IAsyncLifetime
         var changed = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             chrome.NavigateVerifiedAsync(arrived, cargo with { Selector = "#gone" }));
         Assert.Equal("Browser changed since inspection.", changed.Message);
+
+        // A debugging endpoint that accepts the connection but never answers is not attached.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var slowProfile = Directory.CreateDirectory(Path.Combine(_root, "slow", "Chrome")).FullName;
+        File.WriteAllText(Path.Combine(slowProfile, "DevToolsActivePort"), ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "\n");
+        using var unanswered = new ManagedChromeBrowser(Path.Combine(_root, "slow"));
+        var notConnected = await Assert.ThrowsAsync<InvalidOperationException>(unanswered.ObserveAsync);
+        Assert.Equal("Managed Chrome is not connected.", notConnected.Message);
+        silent.Stop();
     }
 }
