@@ -66,13 +66,11 @@ public sealed class ChromeLoginTests : IAsyncLifetime
         Assert.Equal("Browser changed since inspection.", changed.Message);
 
         // A debugging endpoint that accepts the connection but never answers is not attached.
-        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         silent.Start();
-        var slowProfile = Directory.CreateDirectory(Path.Combine(_root, "slow", "Chrome")).FullName;
-        File.WriteAllText(Path.Combine(slowProfile, "DevToolsActivePort"), ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "\n");
         using var unanswered = new ManagedChromeBrowser(Path.Combine(_root, "slow"));
+        File.WriteAllText(Path.Combine(_root, "slow", "Chrome", "DevToolsActivePort"), ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "\n");
         var notConnected = await Assert.ThrowsAsync<InvalidOperationException>(unanswered.ObserveAsync);
         Assert.Equal("Managed Chrome is not connected.", notConnected.Message);
-        silent.Stop();
     }
 }
