@@ -160,40 +160,7 @@ internal sealed class ManagedChromeBrowser : IDisposable
         if (tab is null)
             return new BrowserSnapshot("https://space.zerog.live/", "Sign in using managed Chrome",
                 Array.Empty<BrowserLink>(), DateTimeOffset.UtcNow, false);
-        // The script collects at most 60 visible, labelled, same-origin https links, with labels
-        // cut to 90 characters. The reported URL is origin plus path, so it has no query.
-        // Selectors climb at most 7 levels and stop at the first element that has an id.
-        const string inspector = """
-(() => {
-  const links = [];
-  function selector(el) {
-    if(el.id) return '#' + CSS.escape(el.id);
-    const parts = [];
-    for (let n=el; n && n.nodeType === 1 && parts.length < 7; n=n.parentElement) {
-      if(n.id) { parts.unshift('#' + CSS.escape(n.id)); break; }
-      let pos=1;
-      for(let p=n.previousElementSibling; p; p=p.previousElementSibling)
-        if(p.localName===n.localName) pos++;
-      parts.unshift(n.localName + ':nth-of-type(' + pos + ')');
-    }
-    return parts.join(' > ');
-  }
-  for(const el of document.querySelectorAll('a[href]')) {
-    if(links.length>=60) break;
-    let url;
-    try { url=new URL(el.getAttribute('href'), document.baseURI); } catch { continue; }
-    if(url.origin!==location.origin || url.protocol!=='https:') continue;
-    const r=el.getBoundingClientRect();
-    if(r.width<=0 || r.height<=0) continue;
-    const label=(el.innerText||el.getAttribute('aria-label')||el.title||'').trim().slice(0,90);
-    if(!label) continue;
-    links.push({selector:selector(el), text:label, href:url.href});
-  }
-  return {url:location.origin+location.pathname, title:document.title.slice(0,180),
-          ready:document.readyState, links};
-})()
-""";
-        using var result = await CallAsync(tab, "Runtime.evaluate", new { expression = inspector, returnByValue = true, awaitPromise = false });
+        using var result = await CallAsync(tab, "Runtime.evaluate", new { expression = BrowserObserver.SnapshotScript, returnByValue = true, awaitPromise = false });
         if (result.RootElement.TryGetProperty("exceptionDetails", out _))
             throw new InvalidOperationException("Chrome page inspection rejected.");
         if (!result.RootElement.TryGetProperty("result", out JsonElement outer) ||
