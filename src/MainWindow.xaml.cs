@@ -148,13 +148,13 @@ public partial class MainWindow : Window
             _consecutiveFailures = 0;
             // The result counts as a background observation when the window was minimised or
             // hidden at the time of the read.
-            var captured = WindowState == WindowState.Minimized || !IsVisible;
+            var inBackground = WindowState == WindowState.Minimized || !IsVisible;
             BrowserStateText.Text = snapshot.IsGamePage ? (_chromeMode ? "Managed Chrome connected" : "Live embedded browser") : (_chromeMode ? "Chrome sign-in / external page" : "Sign in / external page");
             AuthStateText.Text = snapshot.IsGamePage ? "Zero-G page accessible. Account authentication not yet verified." : "Complete any required login manually in the game window.";
             CurrentPageText.Text = snapshot.Url + "\n" + snapshot.Title;
             ObserverStateText.Text = snapshot.IsGamePage ? "Browser-level inspection operational" : "Waiting for Zero-G page";
             LastObservationText.Text = "Latest response: " + snapshot.CapturedAt.ToLocalTime().ToString("HH:mm:ss") + "  •  " + snapshot.Links.Count + " safe links";
-            if (captured)
+            if (inBackground)
             {
                 BackgroundText.Text = "Minimised observation confirmed at " + snapshot.CapturedAt.ToLocalTime().ToString("HH:mm:ss");
                 _journal.Record("VERIFY", "minimised_browser_observation_success", snapshot.Url, snapshot.Links.Count);
