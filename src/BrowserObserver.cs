@@ -143,6 +143,6 @@ public sealed class BrowserObserver
             throw new InvalidOperationException("Page evaluation failed.");
         // The reply is disposed on return, so its root is parsed into a new document that the
         // caller disposes.
-        return JsonDocument.Parse(raw.RootElement.Clone().GetRawText());
+        return JsonDocument.Parse(raw.RootElement.GetRawText());
     }
 }
